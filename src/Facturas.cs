@@ -1,0 +1,9 @@
+namespace ObnoNo
+{
+    /// <summary>
+    /// Empty type with no members.
+    /// </summary>
+    class Facturas
+    {
+    }
+}
