@@ -7,6 +7,7 @@ using System.Drawing;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using RestSharp;
@@ -69,12 +70,10 @@ namespace ObnoNo
             InitializeComponent();
         }
 
-        private void EBox_Load(object sender, EventArgs e)
+        private async void EBox_Load(object sender, EventArgs e)
         {
             JSONSerilaize();
-            // Load runs on the UI thread, so this one-minute sleep freezes the window, including
-            // the clock label, until Close runs; the form is never shown repainted before closing.
-            Thread.Sleep(60000);
+            await Task.Delay(60000);
             Close();
         }
 
