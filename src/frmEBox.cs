@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
 using System.Drawing;
@@ -84,7 +85,7 @@ namespace ObnoNo
                 // Forces TLS 1.2 process-wide before the request; .NET Framework 4.6.1 may
                 // otherwise not offer it by default.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var client = new RestClient("https://sales.example/rest/salesGet");
+                var client = new RestClient(ConfigurationManager.AppSettings["SalesUrl"]);
 
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Authorization", "Basic <BASIC_AUTH_CREDENTIALS>");
@@ -145,7 +146,7 @@ namespace ObnoNo
                                 // values.
                                 SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder
                                 {
-                                    DataSource = "192.168.11.100\\gentregas",
+                                    DataSource = ConfigurationManager.AppSettings["DataSource"],
                                     InitialCatalog = "CRM",
                                     UserID = "<DB_USER>",
                                     Password = "<DB_PASSWORD>"

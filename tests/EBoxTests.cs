@@ -1,13 +1,33 @@
 using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ObnoNo.Tests
 {
     public class EBoxTests
     {
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
+        static readonly string SalesPort = new Uri(ConfigurationManager.AppSettings["SalesUrl"]).Port.ToString();
+        static readonly string SqlPort = ConfigurationManager.AppSettings["DataSource"].Split(',')[1];
+
+        static Process StartStub(string script, string port, string file)
+        {
+            var stub = Process.Start(new ProcessStartInfo("python3", $"-u \"{Path.Combine(Stubs, script)}\" {port} \"{file}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            Assert.Equal("listening", stub.StandardOutput.ReadLine());
+            return stub;
+        }
+
         // Runs the form as Program.Main does and reads the clock and the status line once it has
         // been shown for a while; fails when the window is not shown within 20 seconds.
         static string[] RunForm()
@@ -50,6 +70,52 @@ namespace ObnoNo.Tests
             string clock = RunForm()[0];
             Assert.NotEqual("00:00:00", clock);
             Assert.Matches(new Regex(@"^\d\d:\d\d:\d\d$"), clock);
+        }
+
+        [Fact]
+        public void EveryOrderLineIsStoredOnce()
+        {
+            string result = Path.GetTempFileName();
+            Process sales = StartStub("sales_service.py", SalesPort, Path.Combine(Stubs, "sales_notes.json"));
+            Process sql = StartStub("sql_server.py", SqlPort, result);
+            try
+            {
+                Assert.Equal("Se enviaron las facturas a la BD", RunForm()[1]);
+                var calls = File.ReadAllLines(result).Select(JObject.Parse).ToList();
+                Assert.All(calls, call => Assert.Equal("CRM.dbo.RecibeFacturaEbox", (string)call["procedure"]));
+                var values = calls.Select(call => call["parameters"]).ToList();
+                Assert.Equal(new[] { "Ana Torres", "Ana Torres", "Luis Mora" }, values.Select(v => (string)v["@partner"]));
+                Assert.Equal(new[] { "SO001", "SO001", "SO002" }, values.Select(v => (string)v["@order_number"]));
+                Assert.Equal(new[] { "Cable USB", "Mouse", "Teclado" }, values.Select(v => (string)v["@product"]));
+                Assert.Equal(new[] { 2.0, 1.0, 1.0 }, values.Select(v => (double)v["@quantity"]));
+                Assert.Equal(new[] { 22.4, 22.4, 56.0 }, values.Select(v => (double)v["@total"]));
+                Assert.Equal(new[] { 10.0, 10.0, 50.0 }, values.Select(v => (double)v["@subtotalL"]));
+
+                // Nothing is left to sync on a second start.
+                Assert.Equal("No hay facturas para descargar", RunForm()[1]);
+                Assert.Equal(3, File.ReadAllLines(result).Length);
+            }
+            finally
+            {
+                sales.Kill();
+                sql.Kill();
+            }
+        }
+
+        [Fact]
+        public void UnreachableSalesServiceStoresNothing()
+        {
+            string result = Path.GetTempFileName();
+            Process sql = StartStub("sql_server.py", SqlPort, result);
+            try
+            {
+                Assert.Equal("No hay facturas para descargar", RunForm()[1]);
+                Assert.Empty(File.ReadAllLines(result));
+            }
+            finally
+            {
+                sql.Kill();
+            }
         }
     }
 }
