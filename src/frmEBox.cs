@@ -87,8 +87,8 @@ namespace ObnoNo
                 var client = new RestClient(ConfigurationManager.AppSettings["SalesUrl"]);
 
                 var request = new RestRequest(Method.GET);
-                request.AddHeader("Authorization", "Basic <BASIC_AUTH_CREDENTIALS>");
-                request.AddHeader("Cookie", "frontend_lang=es_ES; session_id=<SESSION_ID>");
+                request.AddHeader("Authorization", ConfigurationManager.AppSettings["SalesAuthorization"]);
+                request.AddHeader("Cookie", ConfigurationManager.AppSettings["SalesCookie"]);
                 // Execute does not throw on HTTP errors; a failed call leaves Content empty or an
                 // error body, which then goes to the deserializer.
                 IRestResponse response = client.Execute(request);
@@ -147,8 +147,8 @@ namespace ObnoNo
                                 {
                                     DataSource = ConfigurationManager.AppSettings["DataSource"],
                                     InitialCatalog = "CRM",
-                                    UserID = "<DB_USER>",
-                                    Password = "<DB_PASSWORD>"
+                                    UserID = ConfigurationManager.AppSettings["UserID"],
+                                    Password = ConfigurationManager.AppSettings["Password"]
                                 };
                                 using (SqlConnection dbConn = new SqlConnection(builder.ConnectionString))
                                 {

@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -61,6 +62,18 @@ namespace ObnoNo.Tests
             {
                 Assert.Equal("FrmEBox", form.Text);
                 Assert.Equal(16, form.Icon.Width);
+            }
+        }
+
+        [Fact]
+        public void CredentialsAreReadFromTheSettingsNotBuiltIntoTheProgram()
+        {
+            Encoding bytes = Encoding.GetEncoding(28591);
+            string program = bytes.GetString(File.ReadAllBytes(typeof(EBox).Assembly.Location));
+            foreach (string key in new[] { "SalesAuthorization", "SalesCookie", "UserID", "Password" })
+            {
+                // The program's string literals are stored as UTF-16.
+                Assert.DoesNotContain(bytes.GetString(Encoding.Unicode.GetBytes(ConfigurationManager.AppSettings[key])), program);
             }
         }
 
