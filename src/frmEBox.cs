@@ -89,9 +89,13 @@ namespace ObnoNo
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Authorization", ConfigurationManager.AppSettings["SalesAuthorization"]);
                 request.AddHeader("Cookie", ConfigurationManager.AppSettings["SalesCookie"]);
-                // Execute does not throw on HTTP errors; a failed call leaves Content empty or an
-                // error body, which then goes to the deserializer.
+                // Execute does not throw on a network failure or an HTTP error; such a reply is
+                // thrown here for the general error below, not read as an empty list of notes.
                 IRestResponse response = client.Execute(request);
+                if (!response.IsSuccessful)
+                {
+                    throw response.ErrorException ?? new WebException(response.StatusDescription);
+                }
 
                 // An exact string compare against the service's "nothing to sync" reply; any
                 // change in spacing or wording falls through to deserialization, where "response"

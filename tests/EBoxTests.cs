@@ -30,8 +30,9 @@ namespace ObnoNo.Tests
         }
 
         // Runs the form as Program.Main does and reads the clock and the status line once it has
-        // been shown for a while; fails when the window is not shown within 20 seconds.
-        static string[] RunForm()
+        // been shown for a while; fails when the window is not shown within 20 seconds. With
+        // errorDialog, the load's error dialog must come first, and is closed.
+        static string[] RunForm(bool errorDialog = false)
         {
             EBox form = null;
             var shown = new ManualResetEvent(false);
@@ -43,6 +44,12 @@ namespace ObnoNo.Tests
             }) { IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
+            if (errorDialog)
+            {
+                Form dialog = null;
+                Assert.True(SpinWait.SpinUntil(() => (dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is EBox))) != null, 20000), "no error dialog");
+                dialog.Invoke(new Action(dialog.Close));
+            }
             Assert.True(shown.WaitOne(20000), "the window was not shown");
             Thread.Sleep(1500);
             string[] texts = null;
@@ -80,7 +87,7 @@ namespace ObnoNo.Tests
         [Fact]
         public void ShownFormRunsItsClock()
         {
-            string clock = RunForm()[0];
+            string clock = RunForm(errorDialog: true)[0];
             Assert.NotEqual("00:00:00", clock);
             Assert.Matches(new Regex(@"^\d\d:\d\d:\d\d$"), clock);
         }
@@ -116,13 +123,13 @@ namespace ObnoNo.Tests
         }
 
         [Fact]
-        public void UnreachableSalesServiceStoresNothing()
+        public void UnreachableSalesServiceShowsAnErrorAndStoresNothing()
         {
             string result = Path.GetTempFileName();
             Process sql = StartStub("sql_server.py", SqlPort, result);
             try
             {
-                Assert.Equal("No hay facturas para descargar", RunForm()[1]);
+                Assert.Equal("Descargar facturas EBox", RunForm(errorDialog: true)[1]);
                 Assert.Empty(File.ReadAllLines(result));
             }
             finally
