@@ -72,12 +72,12 @@ namespace ObnoNo
 
         private async void EBox_Load(object sender, EventArgs e)
         {
-            JSONSerilaize();
+            DescargarFacturas();
             await Task.Delay(60000);
             Close();
         }
 
-        private void JSONSerilaize()
+        private void DescargarFacturas()
         {
             try
             {
@@ -248,7 +248,7 @@ namespace ObnoNo
         /// </summary>
         private void tmrHoraMonitoreo_Tick(object sender, EventArgs e)
         {
-            JSONSerilaize();
+            DescargarFacturas();
         }
 
         protected override void Dispose(bool disposing)
