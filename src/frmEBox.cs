@@ -102,13 +102,12 @@ namespace ObnoNo
                 // is a string rather than a list.
                 if (response.Content != "{\"status\": \"OK\", \"response\": \"No se encontraron notas de ventas sin sincronizar\"}")
                 {
-                    Root myDeserializedClass = JsonConvert.DeserializeObject<Root>(response.Content);
+                    Root root = JsonConvert.DeserializeObject<Root>(response.Content);
                     // DeserializeObject returns null for empty content, which lands here and
                     // reports that there are no invoices.
-                    if (myDeserializedClass != null)
+                    if (root != null)
                     {
-                        string status = myDeserializedClass.status;
-                        List<Responses> responses = myDeserializedClass.response;
+                        List<Responses> responses = root.response;
                         // Throws if "response" is absent or null; the outer catch then shows a
                         // general error.
                         int count = responses.Count();
@@ -135,8 +134,8 @@ namespace ObnoNo
 
                             // A null order_lines throws here and stops the remaining orders too,
                             // since the catch is outside both loops.
-                            int count2 = responses[a].order_lines.Count();
-                            for (int b = 0; b < count2; b++)
+                            int lineCount = responses[a].order_lines.Count();
+                            for (int b = 0; b < lineCount; b++)
                             {
                                 string product = responses[a].order_lines[b].product;
                                 string notes = responses[a].order_lines[b].notes;
